@@ -126,42 +126,6 @@ namespace Velletra.SystemProxy
         }
     }
 
-    public class SLocalReportInfo : IBinaryStreamSerializable
-    {
-        public LocalUserReportInfo localReport;
-
-        /// <summary>
-        /// localReport must not be null when written, since ToJson is called on it directly.
-        /// </summary>
-        public void Write(IBinaryWriter writer)
-        {
-            writer.Write(localReport.ToJson());
-        }
-
-        public void Read(IBinaryReader reader)
-        {
-            localReport = LocalUserReportInfo.Parse(reader.ReadString());
-        }
-    }
-
-    public class SRemoteReportInfo : IBinaryStreamSerializable
-    {
-        public RemoteUserReportInfo report;
-
-        /// <summary>
-        /// report must not be null when written.
-        /// </summary>
-        public void Write(IBinaryWriter writer)
-        {
-            writer.Write(report.ToJson());
-        }
-
-        public void Read(IBinaryReader reader)
-        {
-            report = RemoteUserReportInfo.ParseJson(reader.ReadString());
-        }
-    }
-
     /// <summary>
     /// Job ids come from a per-class counter, starting at 0 in each process.
     /// </summary>
@@ -233,34 +197,6 @@ namespace Velletra.SystemProxy
     }
 
     /// <summary>
-    /// Null DeviceJson or ErrorMsg is written as an empty string, so after reading, an empty string
-    /// stands for no device or no error.
-    /// </summary>
-    public class SReturnAudioInputChangeComplete : IBinaryStreamSerializable
-    {
-        public bool Succeeded;
-        public int JobId;
-        public string DeviceJson;
-        public string ErrorMsg;
-
-        public void Write(IBinaryWriter writer)
-        {
-            writer.Write(Succeeded);
-            writer.Write(JobId);
-            writer.Write(DeviceJson ?? "");
-            writer.Write(ErrorMsg ?? "");
-        }
-
-        public void Read(IBinaryReader reader)
-        {
-            Succeeded = reader.ReadBoolean();
-            JobId = reader.ReadInt32();
-            DeviceJson = reader.ReadString();
-            ErrorMsg = reader.ReadString();
-        }
-    }
-
-    /// <summary>
     /// Used by the front end to request a change to the active audio output device 
     /// </summary>
     public class CChangeAudioOutputDevice : IBinaryStreamSerializable
@@ -282,30 +218,6 @@ namespace Velletra.SystemProxy
         {
             device = RtcOutputSink.Parse(reader.ReadString());
             jobId = reader.ReadInt32();
-        }
-    }
-
-    public class SReturnAudioOutputChangeComplete : IBinaryStreamSerializable
-    {
-        public bool Succeeded;
-        public int JobId;
-        public string DeviceJson;
-        public string ErrorMsg;
-
-        public void Write(IBinaryWriter writer)
-        {
-            writer.Write(Succeeded);
-            writer.Write(JobId);
-            writer.Write(DeviceJson ?? "");
-            writer.Write(ErrorMsg ?? "");
-        }
-
-        public void Read(IBinaryReader reader)
-        {
-            Succeeded = reader.ReadBoolean();
-            JobId = reader.ReadInt32();
-            DeviceJson = reader.ReadString();
-            ErrorMsg = reader.ReadString();
         }
     }
 
@@ -331,30 +243,6 @@ namespace Velletra.SystemProxy
         {
             device = RtcInputSource.Parse(reader.ReadString());
             jobId = reader.ReadInt32();
-        }
-    }
-
-    public class SReturnVideoInputChangeComplete : IBinaryStreamSerializable
-    {
-        public bool Succeeded;
-        public int JobId;
-        public string DeviceJson;
-        public string ErrorMsg;
-
-        public void Write(IBinaryWriter writer)
-        {
-            writer.Write(Succeeded);
-            writer.Write(JobId);
-            writer.Write(DeviceJson ?? "");
-            writer.Write(ErrorMsg ?? "");
-        }
-
-        public void Read(IBinaryReader reader)
-        {
-            Succeeded = reader.ReadBoolean();
-            JobId = reader.ReadInt32();
-            DeviceJson = reader.ReadString();
-            ErrorMsg = reader.ReadString();
         }
     }
 
@@ -593,173 +481,6 @@ namespace Velletra.SystemProxy
         {
             UserMuted = reader.ReadBoolean();
             ConnectionId = reader.ReadString();
-        }
-    }
-
-    public class SRemoteUserExit : IBinaryStreamSerializable
-    {
-        public string ConnectionId;
-
-        public void Write(IBinaryWriter writer)
-        {
-            writer.Write(ConnectionId);
-        }
-
-        public void Read(IBinaryReader reader)
-        {
-            ConnectionId = reader.ReadString();
-        }
-    }
-
-    public class SRemoteUserEnter : IBinaryStreamSerializable
-    {
-        public string ConnectionId;
-        public RtcModeEnum RtcMode;
-
-        public void Write(IBinaryWriter writer)
-        {
-            writer.Write(ConnectionId);
-            writer.Write(RtcMode);
-        }
-
-        public void Read(IBinaryReader reader)
-        {
-            ConnectionId = reader.ReadString();
-            RtcMode = reader.Read<RtcModeEnum>();
-        }
-    }
-
-    public class SAvailableAudioSources : IBinaryStreamSerializable
-    {
-        public List<RtcInputSource> sources;
-
-        public void Write(IBinaryWriter writer)
-        {
-            writer.Write(sources, (w, i) => w.Write(i.ToJson()));
-        }
-
-        public void Read(IBinaryReader reader)
-        {
-            sources = reader.ReadList<RtcInputSource>((r) => RtcInputSource.Parse(r.ReadString()));
-        }
-    }
-
-    public class SAvailableAudioSinks : IBinaryStreamSerializable
-    {
-        public List<RtcOutputSink> sinks;
-
-        public void Write(IBinaryWriter writer)
-        {
-            writer.Write(sinks, (w, i) => w.Write(i.ToJson()));
-        }
-
-        public void Read(IBinaryReader reader)
-        {
-            sinks = reader.ReadList<RtcOutputSink>((r) => RtcOutputSink.Parse(r.ReadString()));
-        }
-    }
-
-    public class SAvailableVideoSources : IBinaryStreamSerializable
-    {
-        public List<RtcInputSource> sources;
-
-        public void Write(IBinaryWriter writer)
-        {
-            writer.Write(sources, (w, i) => w.Write(i.ToJson()));
-        }
-
-        public void Read(IBinaryReader reader)
-        {
-            sources = reader.ReadList<RtcInputSource>((r) => RtcInputSource.Parse(r.ReadString()));
-        }
-    }
-
-    /// <summary>
-    /// Describes a frame placed in shared memory: BufferId names the buffer and Resolution gives
-    /// its size at four bytes per pixel; a zero resolution with an empty id means no frame.
-    /// </summary>
-    public class SReportVideoStreamImage : IBinaryStreamSerializable
-    {
-        public Int2 Resolution;
-        public Guid BufferId;
-        public string ConnectionId;
-        public int Frame;
-
-        public void Write(IBinaryWriter writer)
-        {
-            writer.Write(ConnectionId);
-            writer.Write(Frame);
-            writer.Write(Resolution);
-            writer.Write(BufferId);
-        }
-
-        public void Read(IBinaryReader reader)
-        {
-            ConnectionId = reader.ReadString();
-            Frame = reader.ReadInt32();
-            Resolution = reader.Read<Int2>();
-            BufferId = reader.Read<Guid>();
-        }
-    }
-
-    public class SDebugResult : IBinaryStreamSerializable
-    {
-        public string debugType;
-        public string debugMsg;
-
-        public void Write(IBinaryWriter writer)
-        {
-            writer.Write(debugType);
-            writer.Write(debugMsg);
-        }
-
-        public void Read(IBinaryReader reader)
-        {
-            debugType = reader.ReadString();
-            debugMsg = reader.ReadString();
-        }
-    }
-
-    public class SFailure : IBinaryStreamSerializable
-    {
-        public string failureLocation;
-        public string debugMsg;
-
-        public void Write(IBinaryWriter writer)
-        {
-            writer.Write(failureLocation);
-            writer.Write(debugMsg);
-        }
-
-        public void Read(IBinaryReader reader)
-        {
-            failureLocation = reader.ReadString();
-            debugMsg = reader.ReadString();
-        }
-    }
-
-    /// <summary>
-    /// Carries no data except a job id taken from a per-class counter when the message is built.
-    /// </summary>
-    public class SRequestRtcAuthorization : IBinaryStreamSerializable
-    {
-        private static int nextJobID = 0;
-        
-        public int jobId;
-
-        public SRequestRtcAuthorization()
-        {
-            jobId = nextJobID++;
-        }
-
-        public void Write(IBinaryWriter writer)
-        {
-            writer.Write(jobId);
-        }
-
-        public void Read(IBinaryReader reader)
-        {
-            jobId = reader.ReadInt32();
         }
     }
 

@@ -1,0 +1,78 @@
+using System;
+using System.Runtime.InteropServices;
+using Velletra.Base.Math;
+using Velletra.Base.Net;
+
+namespace Velletra.Base.Graphics
+{
+    /// <summary>
+    /// An image of 4 bytes a pixel, row by row.
+    /// </summary>
+    public interface IImage2D
+    {
+        Int2 Resolution { get; }
+
+        /// <summary>
+        /// Copies the pixels into cache, making it anew when it is null or of another resolution.
+        /// </summary>
+        void ResolveToImage2D(ref Image2D cache);
+    }
+
+    public class Image2D : IImage2D, IBinaryStreamSerializable
+    {
+        public Int2 Resolution { get; private set; }
+        public byte[] ImageData { get; private set; }
+
+        public Image2D()
+        {
+        }
+
+        public Image2D(Int2 resolution, byte[] imageData)
+        {
+            Resolution = resolution;
+            ImageData = imageData;
+        }
+
+        public void ResolveToImage2D(ref Image2D cache)
+        {
+            if (cache == null || !cache.Resolution.Equals(Resolution))
+                cache = new Image2D(Resolution, new byte[ImageData.Length]);
+            Buffer.BlockCopy(ImageData, 0, cache.ImageData, 0, ImageData.Length);
+        }
+
+        public void Write(IBinaryWriter writer)
+        {
+            writer.Write(Resolution);
+            writer.WriteByteArray(ImageData);
+        }
+
+        public void Read(IBinaryReader reader)
+        {
+            Resolution = reader.Read<Int2>();
+            ImageData = reader.ReadByteArray();
+        }
+    }
+
+    /// <summary>
+    /// An image whose pixels lie in memory that the caller owns.
+    /// </summary>
+    public class Image2DUnmanaged : IImage2D
+    {
+        public Int2 Resolution { get; }
+        public IntPtr ImageDataPtr { get; }
+
+        public Image2DUnmanaged(Int2 resolution, IntPtr imageDataPtr)
+        {
+            Resolution = resolution;
+            ImageDataPtr = imageDataPtr;
+        }
+
+        public void ResolveToImage2D(ref Image2D cache)
+        {
+            var size = Resolution.x * Resolution.y * 4;
+            if (cache == null || !cache.Resolution.Equals(Resolution))
+                cache = new Image2D(Resolution, new byte[size]);
+            Marshal.Copy(ImageDataPtr, cache.ImageData, 0, size);
+        }
+    }
+}
