@@ -33,11 +33,22 @@ namespace Velletra.Base.Graphics
             ImageData = imageData;
         }
 
+        /// <summary>
+        /// ImageData may be longer than the pixels (a reused buffer); the rest is not copied.
+        /// </summary>
         public void ResolveToImage2D(ref Image2D cache)
         {
-            if (cache == null || !cache.Resolution.Equals(Resolution))
-                cache = new Image2D(Resolution, new byte[ImageData.Length]);
-            Buffer.BlockCopy(ImageData, 0, cache.ImageData, 0, ImageData.Length);
+            Buffer.BlockCopy(ImageData, 0, Prepare(ref cache, Resolution), 0, Resolution.x * Resolution.y * 4);
+        }
+
+        /// <summary>
+        /// The cache's pixels, made anew when it is null or of another resolution.
+        /// </summary>
+        internal static byte[] Prepare(ref Image2D cache, Int2 resolution)
+        {
+            if (cache == null || !cache.Resolution.Equals(resolution))
+                cache = new Image2D(resolution, new byte[resolution.x * resolution.y * 4]);
+            return cache.ImageData;
         }
 
         public void Write(IBinaryWriter writer)
@@ -69,10 +80,7 @@ namespace Velletra.Base.Graphics
 
         public void ResolveToImage2D(ref Image2D cache)
         {
-            var size = Resolution.x * Resolution.y * 4;
-            if (cache == null || !cache.Resolution.Equals(Resolution))
-                cache = new Image2D(Resolution, new byte[size]);
-            Marshal.Copy(ImageDataPtr, cache.ImageData, 0, size);
+            Marshal.Copy(ImageDataPtr, Image2D.Prepare(ref cache, Resolution), 0, Resolution.x * Resolution.y * 4);
         }
     }
 }
