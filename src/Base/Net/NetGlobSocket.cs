@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Net;
 using System.Threading;
+using Velletra.Base.Core;
 
 namespace Velletra.Base.Net
 {
@@ -82,18 +83,26 @@ namespace Velletra.Base.Net
         protected abstract void SendFrame(byte[] frame);
 
         /// <summary>
-        /// Takes one frame without its length: the type index, then the message.
+        /// Takes one frame without its length: the type index, then the message. A handler's
+        /// failure is logged and ends with that frame.
         /// </summary>
         protected void ReceiveFrame(byte[] frame, int offset, int length, IPAddress sourceaddress, int sourceport)
         {
-            var reader = new BinaryStreamReader(new MemoryStream(frame, offset, length));
-            var type = protocol[reader.ReadInt32()];
-            ReceiveEvent e;
-            lock (receiveEvents)
+            try
             {
-                receiveEvents.TryGetValue(type, out e);
+                var reader = new BinaryStreamReader(new MemoryStream(frame, offset, length));
+                var type = protocol[reader.ReadInt32()];
+                ReceiveEvent e;
+                lock (receiveEvents)
+                {
+                    receiveEvents.TryGetValue(type, out e);
+                }
+                e?.Raise(reader, sourceaddress, sourceport);
             }
-            e?.Raise(reader, sourceaddress, sourceport);
+            catch (Exception e)
+            {
+                DebugOutput.Warning($"Exception while handling a received message: {e}");
+            }
         }
 
         protected void Kill()
