@@ -48,7 +48,7 @@ namespace Velletra.SystemProxy.Example
             public void ResponseAvailableAudioOutputs(RtcOutputSink[] sinks) => Console.WriteLine($"Audio outputs: {string.Join(", ", sinks.Select(d => d.Name))}");
             public void ResponseAvailableVideoInputs(RtcInputSource[] sources) => Console.WriteLine($"Video inputs: {string.Join(", ", sources.Select(d => d.Name))}");
             public void ReportRemoteUserEntry(string remoteConnectionId, RtcModeEnum mode) => Answer($"{remoteConnectionId} entered the call ({mode})");
-            public void ReportRemoteUserExit(string remoteConnectionId) => Console.WriteLine($"{remoteConnectionId} left the call");
+            public void ReportRemoteUserExit(string remoteConnectionId) => Answer($"{remoteConnectionId} left the call");
 
             // Status reports come ten times a second, so they are not printed.
             public void ReportLocalStatus(LocalUserReportInfo localUserReport) { }
@@ -116,6 +116,7 @@ namespace Velletra.SystemProxy.Example
             }
 
             rtc.LocalUserExit();
+            AwaitAnswer();
             rtc.Shutdown();
             client.Shutdown();
             scheduler.Dispose();
