@@ -57,7 +57,14 @@ namespace Velletra.SystemProxy
                 OnProxyFailedEvent();
                 return;
             }
-            process.PriorityClass = ProcessPriorityClass.High;
+            try
+            {
+                process.PriorityClass = ProcessPriorityClass.High;
+            }
+            catch (InvalidOperationException)
+            {
+                // It exited just after the check above; RetestConnection finds it gone.
+            }
 
             // Keep an eye on this process in case it starts failing.
             scheduler.InsertTask(5.0, () => RetestConnection());

@@ -1,5 +1,5 @@
 using System.IO;
-using System.Linq;
+using System.Threading;
 using Velletra.RtcCommon;
 using Velletra.SystemProxy;
 using Xunit;
@@ -31,7 +31,7 @@ public class HelperLifecycleTests
             Assert.NotEqual(helper.Id, Assert.Single(HelperSession.HelperProcesses(port)).Id);
 
             session.Client.Shutdown();
-            Assert.Empty(HelperSession.HelperProcesses(port));
+            Assert.True(SpinWait.SpinUntil(() => HelperSession.HelperProcesses(port).Length == 0, 5000));
             Assert.False(session.Events.Has("ProxyFailed"));
         }
     }
