@@ -20,6 +20,7 @@ namespace Velletra.Base.Net
         public NetGlobSocketTCP(Socket socket, Type[] protocol) : base(protocol)
         {
             Socket = socket;
+            Socket.NoDelay = true;
             var remote = (IPEndPoint)socket.RemoteEndPoint;
             remoteAddress = remote.Address;
             remotePort = remote.Port;
@@ -32,7 +33,6 @@ namespace Velletra.Base.Net
         public static NetGlobSocketTCP ConnectLocal(int port, Type[] protocol)
         {
             var socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
-            socket.NoDelay = true;
             socket.Connect(IPAddress.Loopback, port);
             return new NetGlobSocketTCP(socket, protocol);
         }

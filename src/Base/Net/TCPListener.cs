@@ -36,9 +36,7 @@ namespace Velletra.Base.Net
 
         private void Accept()
         {
-            var accepted = socket.Accept();
-            accepted.NoDelay = true;
-            NewTCPConnection?.Invoke(new NetGlobSocketTCP(accepted, protocol));
+            NewTCPConnection?.Invoke(new NetGlobSocketTCP(socket.Accept(), protocol));
         }
 
         public void Dispose()
