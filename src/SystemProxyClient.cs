@@ -61,9 +61,10 @@ namespace Velletra.SystemProxy
             {
                 process.PriorityClass = ProcessPriorityClass.High;
             }
-            catch (InvalidOperationException)
+            catch (Exception e) when (e is InvalidOperationException || e is System.ComponentModel.Win32Exception)
             {
-                // It exited just after the check above; RetestConnection finds it gone.
+                // It exited just after the check above, and RetestConnection finds it gone; or the
+                // system refused high priority to a user who is not root, and it runs on at normal.
             }
 
             // Keep an eye on this process in case it starts failing.
