@@ -17,21 +17,76 @@ namespace Velletra.Base.Net
         internal abstract void Raise(IBinaryReader reader, IPAddress sourceaddress, int sourceport);
     }
 
+    /// <summary>
+    /// Until its first handler is added, the messages that arrive are kept, up to
+    /// KEPT_GLOBS_LIMIT, and that handler is handed them in arrival order; after it, a message
+    /// that arrives with no handler is dropped.
+    /// </summary>
     public class ReceiveEvent<T> : ReceiveEvent where T : IBinaryStreamSerializable, new()
     {
-        public event GlobReceivedDelegate<T> Event;
+        private const int KEPT_GLOBS_LIMIT = 16;
+
+        private GlobReceivedDelegate<T> handlers;
+        private List<(T glob, IPAddress sourceaddress, int sourceport)> kept = new List<(T, IPAddress, int)>();
+
+        public event GlobReceivedDelegate<T> Event
+        {
+            add
+            {
+                lock (this)
+                {
+                    handlers += value;
+                    if (kept == null)
+                        return;
+                    var early = kept;
+                    kept = null;
+                    // Handed on under the lock, so that a message arriving meanwhile waits its turn;
+                    // a failure is logged and ends with that message, as in ReceiveFrame.
+                    foreach (var k in early)
+                    {
+                        try
+                        {
+                            value(k.glob, k.sourceaddress, k.sourceport);
+                        }
+                        catch (Exception e)
+                        {
+                            DebugOutput.Warning($"Exception while handling a received message: {e}");
+                        }
+                    }
+                }
+            }
+            remove
+            {
+                lock (this)
+                {
+                    handlers -= value;
+                }
+            }
+        }
 
         internal override void Raise(IBinaryReader reader, IPAddress sourceaddress, int sourceport)
         {
             var glob = new T();
             glob.Read(reader);
-            Event?.Invoke(glob, sourceaddress, sourceport);
+            GlobReceivedDelegate<T> h;
+            lock (this)
+            {
+                if (kept != null)
+                {
+                    if (kept.Count < KEPT_GLOBS_LIMIT)
+                        kept.Add((glob, sourceaddress, sourceport));
+                    return;
+                }
+                h = handlers;
+            }
+            h?.Invoke(glob, sourceaddress, sourceport);
         }
     }
 
     /// <summary>
     /// A connection carrying typed messages ("globs"). Each message travels as its length, its
-    /// type's index in the protocol, and its bytes; one that arrives with no handler is dropped.
+    /// type's index in the protocol, and its bytes; ReceiveEvent says what becomes of one that
+    /// arrives with no handler.
     /// </summary>
     public abstract class NetGlobSocket : IDisposable
     {
@@ -53,14 +108,19 @@ namespace Velletra.Base.Net
 
         public ReceiveEvent<T> GetReceiveEvent<T>() where T : IBinaryStreamSerializable, new()
         {
+            return (ReceiveEvent<T>)GetReceiveEvent(typeof(T));
+        }
+
+        private ReceiveEvent GetReceiveEvent(Type type)
+        {
             lock (receiveEvents)
             {
-                if (!receiveEvents.TryGetValue(typeof(T), out var e))
+                if (!receiveEvents.TryGetValue(type, out var e))
                 {
-                    e = new ReceiveEvent<T>();
-                    receiveEvents.Add(typeof(T), e);
+                    e = (ReceiveEvent)Activator.CreateInstance(typeof(ReceiveEvent<>).MakeGenericType(type));
+                    receiveEvents.Add(type, e);
                 }
-                return (ReceiveEvent<T>)e;
+                return e;
             }
         }
 
@@ -91,13 +151,7 @@ namespace Velletra.Base.Net
             try
             {
                 var reader = new BinaryStreamReader(new MemoryStream(frame, offset, length));
-                var type = protocol[reader.ReadInt32()];
-                ReceiveEvent e;
-                lock (receiveEvents)
-                {
-                    receiveEvents.TryGetValue(type, out e);
-                }
-                e?.Raise(reader, sourceaddress, sourceport);
+                GetReceiveEvent(protocol[reader.ReadInt32()]).Raise(reader, sourceaddress, sourceport);
             }
             catch (Exception e)
             {
