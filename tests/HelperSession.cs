@@ -10,8 +10,11 @@ using Velletra.Base.Graphics;
 using Velletra.Base.Scheduler;
 using Velletra.RtcCommon;
 using Velletra.SystemProxy;
+using Xunit;
 
 [assembly: SupportedOSPlatform("linux")]
+// The helper takes its settings from the environment, which is the whole test process's.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 /// <summary>
 /// The application's side, as it joins the library: a scheduler and a SystemProxyClient that
@@ -62,6 +65,27 @@ public sealed class HelperSession : IDisposable
     {
         Client.Shutdown();
         Scheduler.Dispose();
+    }
+}
+
+/// <summary>
+/// Sets one of the helper's settings until it is disposed, then puts the old value back.
+/// </summary>
+public sealed class HelperSetting : IDisposable
+{
+    private readonly string name;
+    private readonly string previous;
+
+    public HelperSetting(string name, string value)
+    {
+        this.name = name;
+        previous = Environment.GetEnvironmentVariable(name);
+        Environment.SetEnvironmentVariable(name, value);
+    }
+
+    public void Dispose()
+    {
+        Environment.SetEnvironmentVariable(name, previous);
     }
 }
 
@@ -125,24 +149,75 @@ public class RecordingRtcCallback : IRtcSystemCallback
         Calls = calls;
     }
 
-    public void DebugMessage(string category, string message) => Calls.Add(nameof(DebugMessage), category, message);
-    public void Failure(string location, string message) => Calls.Add(nameof(Failure), location, message);
-    public void RequestRtcAuthorization() => Calls.Add(nameof(RequestRtcAuthorization));
-    public void ResponseAudioSourceEnabled(bool changeSucceeded, int requestId, bool isEnabled, string errorMsg) =>
+    public void DebugMessage(string category, string message)
+    {
+        Calls.Add(nameof(DebugMessage), category, message);
+    }
+
+    public void Failure(string location, string message)
+    {
+        Calls.Add(nameof(Failure), location, message);
+    }
+
+    public void RequestRtcAuthorization()
+    {
+        Calls.Add(nameof(RequestRtcAuthorization));
+    }
+
+    public void ResponseAudioSourceEnabled(bool changeSucceeded, int requestId, bool isEnabled, string errorMsg)
+    {
         Calls.Add(nameof(ResponseAudioSourceEnabled), changeSucceeded, requestId, isEnabled, errorMsg);
-    public void ResponseChangeAudioInputDevice(bool changeSucceeded, int requestId, RtcInputSource activeDevice, string errorMsg) =>
+    }
+
+    public void ResponseChangeAudioInputDevice(bool changeSucceeded, int requestId, RtcInputSource activeDevice, string errorMsg)
+    {
         Calls.Add(nameof(ResponseChangeAudioInputDevice), changeSucceeded, requestId, activeDevice, errorMsg);
-    public void ResponseChangeAudioOutputDevice(bool changeSucceeded, int requestId, RtcOutputSink activeDevice, string errorMsg) =>
+    }
+
+    public void ResponseChangeAudioOutputDevice(bool changeSucceeded, int requestId, RtcOutputSink activeDevice, string errorMsg)
+    {
         Calls.Add(nameof(ResponseChangeAudioOutputDevice), changeSucceeded, requestId, activeDevice, errorMsg);
-    public void ResponseChangeVideoInputDevice(bool changeSucceeded, int requestId, RtcInputSource activeDevice, string errorMsg) =>
+    }
+
+    public void ResponseChangeVideoInputDevice(bool changeSucceeded, int requestId, RtcInputSource activeDevice, string errorMsg)
+    {
         Calls.Add(nameof(ResponseChangeVideoInputDevice), changeSucceeded, requestId, activeDevice, errorMsg);
-    public void ResponseAvailableAudioInputs(RtcInputSource[] sources) => Calls.Add(nameof(ResponseAvailableAudioInputs), (object)sources);
-    public void ResponseAvailableAudioOutputs(RtcOutputSink[] sinks) => Calls.Add(nameof(ResponseAvailableAudioOutputs), (object)sinks);
-    public void ResponseAvailableVideoInputs(RtcInputSource[] sources) => Calls.Add(nameof(ResponseAvailableVideoInputs), (object)sources);
-    public void ReportRemoteUserEntry(string remoteConnectionId, RtcModeEnum mode) => Calls.Add(nameof(ReportRemoteUserEntry), remoteConnectionId, mode);
-    public void ReportRemoteUserExit(string remoteConnectionId) => Calls.Add(nameof(ReportRemoteUserExit), remoteConnectionId);
-    public void ReportLocalStatus(LocalUserReportInfo localUserReport) => Calls.Add(nameof(ReportLocalStatus), localUserReport);
-    public void ReportRemoteStatus(RemoteUserReportInfo remoteUserReport) => Calls.Add(nameof(ReportRemoteStatus), remoteUserReport);
+    }
+
+    public void ResponseAvailableAudioInputs(RtcInputSource[] sources)
+    {
+        Calls.Add(nameof(ResponseAvailableAudioInputs), (object)sources);
+    }
+
+    public void ResponseAvailableAudioOutputs(RtcOutputSink[] sinks)
+    {
+        Calls.Add(nameof(ResponseAvailableAudioOutputs), (object)sinks);
+    }
+
+    public void ResponseAvailableVideoInputs(RtcInputSource[] sources)
+    {
+        Calls.Add(nameof(ResponseAvailableVideoInputs), (object)sources);
+    }
+
+    public void ReportRemoteUserEntry(string remoteConnectionId, RtcModeEnum mode)
+    {
+        Calls.Add(nameof(ReportRemoteUserEntry), remoteConnectionId, mode);
+    }
+
+    public void ReportRemoteUserExit(string remoteConnectionId)
+    {
+        Calls.Add(nameof(ReportRemoteUserExit), remoteConnectionId);
+    }
+
+    public void ReportLocalStatus(LocalUserReportInfo localUserReport)
+    {
+        Calls.Add(nameof(ReportLocalStatus), localUserReport);
+    }
+
+    public void ReportRemoteStatus(RemoteUserReportInfo remoteUserReport)
+    {
+        Calls.Add(nameof(ReportRemoteStatus), remoteUserReport);
+    }
 
     public void ReportVideoStreamImage(string ofConnectionId, int frameIndex, IImage2D image)
     {

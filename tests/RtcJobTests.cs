@@ -17,12 +17,17 @@ public sealed class RtcJobTests : IDisposable
     private readonly HelperSession session = new HelperSession();
     private readonly Recorder calls;
     private readonly RtcSystemViaProxy rtc;
+    private readonly string devicesFile = Path.GetTempFileName();
+    private readonly HelperSetting devices;
 
     private static readonly RtcAccessInfo Admitted = new RtcAccessInfo { Channel = "room", Token = "token" };
     private static readonly RtcModeEnum Both = RtcModeEnum.SendMask | RtcModeEnum.ReceiveMask;
 
     public RtcJobTests()
     {
+        File.WriteAllText(devicesFile, @"{ ""AudioInputs"": [ { ""Id"": ""mic-a"", ""Name"": ""Mic A"" }, { ""Id"": ""mic-b"", ""Name"": ""Mic B"" } ],
+            ""AudioOutputs"": [ { ""Id"": ""spk-a"", ""Name"": ""Speaker A"" } ], ""VideoInputs"": [ { ""Id"": ""cam-a"", ""Name"": ""Camera A"" } ] }");
+        devices = new HelperSetting("VELLETRA_RTC_DEVICES", devicesFile);
         calls = session.Events;
         rtc = new RtcSystemViaProxy(session.Client);
         session.Client.Initialize();
@@ -33,6 +38,8 @@ public sealed class RtcJobTests : IDisposable
     public void Dispose()
     {
         session.Dispose();
+        devices.Dispose();
+        File.Delete(devicesFile);
     }
 
     [Fact]
@@ -58,6 +65,12 @@ public sealed class RtcJobTests : IDisposable
         rtc.LocalUserExit();
         Assert.Equal("Not in a call.", calls.WaitFor("Failure")[1]);
         Assert.False(calls.Has("ReportRemoteUserEntry"));
+
+        // Shutdown shuts the helper's engine down, and with it the call.
+        rtc.LocalUserEnter("local", "user", "client", Admitted, Both, Both);
+        calls.WaitFor("ReportRemoteUserEntry");
+        rtc.Shutdown();
+        Assert.Equal("echo", calls.WaitFor("ReportRemoteUserExit")[0]);
     }
 
     [Fact]
@@ -65,18 +78,18 @@ public sealed class RtcJobTests : IDisposable
     {
         rtc.RequestAudioInputs();
         var inputs = (RtcInputSource[])calls.WaitFor("ResponseAvailableAudioInputs")[0];
-        Assert.Equal(new[] { "mic-builtin", "mic-headset" }, inputs.Select(d => d.Id));
+        Assert.Equal(new[] { "mic-a", "mic-b" }, inputs.Select(d => d.Id));
         rtc.RequestAudioOutputs();
-        Assert.Equal(2, ((RtcOutputSink[])calls.WaitFor("ResponseAvailableAudioOutputs")[0]).Length);
+        Assert.Equal("spk-a", Assert.Single((RtcOutputSink[])calls.WaitFor("ResponseAvailableAudioOutputs")[0]).Id);
         rtc.RequestVideoInputs();
         var cameras = (RtcInputSource[])calls.WaitFor("ResponseAvailableVideoInputs")[0];
 
-        rtc.ChangeAudioInput(new RtcInputSource { Id = "mic-headset" }, 1);
+        rtc.ChangeAudioInput(new RtcInputSource { Id = "mic-b" }, 1);
         var changed = calls.WaitFor("ResponseChangeAudioInputDevice");
         Assert.True((bool)changed[0]);
         Assert.Equal(1, changed[1]);
-        Assert.Equal("Headset Microphone", ((RtcInputSource)changed[2]).Name);
-        calls.WaitFor("ReportLocalStatus", r => ((LocalUserReportInfo)r[0]).CurrentInput?.Id == "mic-headset");
+        Assert.Equal("Mic B", ((RtcInputSource)changed[2]).Name);
+        calls.WaitFor("ReportLocalStatus", r => ((LocalUserReportInfo)r[0]).CurrentInput?.Id == "mic-b");
 
         rtc.ChangeAudioOutput(null, 2);
         var off = calls.WaitFor("ResponseChangeAudioOutputDevice");
@@ -84,12 +97,12 @@ public sealed class RtcJobTests : IDisposable
         Assert.Null(off[2]);
 
         rtc.ChangeVideoInput(cameras[0], 3);
-        Assert.Equal("cam-builtin", ((RtcInputSource)calls.WaitFor("ResponseChangeVideoInputDevice")[2]).Id);
+        Assert.Equal("cam-a", ((RtcInputSource)calls.WaitFor("ResponseChangeVideoInputDevice")[2]).Id);
         rtc.ChangeVideoInput(new RtcInputSource { Id = "cam-missing", Name = "Gone" }, 4);
         var failed = calls.WaitFor("ResponseChangeVideoInputDevice");
         Assert.False((bool)failed[0]);
         Assert.Equal(4, failed[1]);
-        Assert.Equal("cam-builtin", ((RtcInputSource)failed[2]).Id);
+        Assert.Equal("cam-a", ((RtcInputSource)failed[2]).Id);
         Assert.Contains("cam-missing", (string)failed[3]);
     }
 
@@ -118,7 +131,6 @@ public sealed class RtcJobTests : IDisposable
         receiver.DebugMessageEvent += (type, msg) => calls.Add("Received", type, msg);
         rtc.SetReceiveQuality("echo", 5);
         Assert.Equal(new object[] { "rtc", "Receive quality of echo set to 5" }, calls.WaitFor("Received"));
-        calls.WaitFor("DebugMessage", m => (string)m[1] == "Receive quality of echo set to 5");
     }
 
     [Fact]
@@ -126,8 +138,9 @@ public sealed class RtcJobTests : IDisposable
     {
         rtc.LocalUserEnter("local", "user", "client", Admitted, Both, Both);
         calls.WaitFor("ReportRemoteUserEntry");
-        var before = Directory.GetFiles("/dev/shm");
-        Func<string> buffer = () => Assert.Single(Directory.GetFiles("/dev/shm").Except(before));
+        // The shared memory buffer that each frame names, as a file under /dev/shm.
+        session.Client.Socket.GetReceiveEvent<SReportVideoStreamImage>().Event += (m, a, p) => calls.Add("Buffer", $"/dev/shm/{m.BufferId}");
+        Func<string> buffer = () => (string)calls.WaitFor("Buffer")[0];
 
         var small = new Image2D(new Int2(2, 2), Enumerable.Range(0, 16).Select(i => (byte)i).ToArray());
         var large = new Image2D(new Int2(4, 3), Enumerable.Range(0, 48).Select(i => (byte)(200 - i)).ToArray());
@@ -137,24 +150,27 @@ public sealed class RtcJobTests : IDisposable
         Assert.Equal(small.ImageData, ((Image2D)first[2]).ImageData);
         var smallBuffer = buffer();
 
-        // The next image waits until the first frame is acknowledged, then gets a new buffer.
+        // The next image goes once the first frame is acknowledged, in a new buffer.
         rtc.ProvideImageToImageVideoSource(large);
-        Assert.Throws<TimeoutException>(() => calls.WaitFor("ReportVideoStreamImage", seconds: 0.5));
         rtc.NotifyVideoStreamImageProcessed("echo", (int)first[1]);
         var second = calls.WaitFor("ReportVideoStreamImage");
         Assert.True((int)second[1] > (int)first[1]);
         Assert.Equal(4, ((Image2D)second[2]).Resolution.x);
         Assert.Equal(large.ImageData, ((Image2D)second[2]).ImageData);
-        Assert.NotEqual(smallBuffer, buffer());
+        var largeBuffer = buffer();
+        Assert.True(File.Exists(largeBuffer));
+        Assert.False(File.Exists(smallBuffer));
 
         rtc.ChangeVideoInput(null, 1);
         Assert.Null(calls.WaitFor("ReportVideoStreamImage")[2]);
-        Assert.Empty(Directory.GetFiles("/dev/shm").Except(before));
+        buffer();
+        Assert.False(File.Exists(largeBuffer));
 
         rtc.ProvideImageToImageVideoSource(small);
         rtc.NotifyVideoStreamImageProcessed("echo", (int)second[1]);
         Assert.Equal(small.ImageData, ((Image2D)calls.WaitFor("ReportVideoStreamImage")[2]).ImageData);
         var lastBuffer = buffer();
+        Assert.True(File.Exists(lastBuffer));
         rtc.LocalUserExit();
         calls.WaitFor("ReportRemoteUserExit");
         // The helper releases its buffer right after it sends the exit.

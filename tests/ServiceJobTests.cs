@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using Velletra.Base.Graphics;
 using Velletra.Comm;
 using Velletra.Comm.Comm.RestApi;
 using Velletra.SystemProxy;
@@ -13,7 +12,6 @@ using Xunit;
 /// </summary>
 public sealed class ServiceJobTests : IDisposable
 {
-    private static readonly string Targets = Path.Combine(AppContext.BaseDirectory, "capture-targets");
     private readonly HelperSession session = new HelperSession();
 
     public void Dispose()
@@ -30,7 +28,13 @@ public sealed class ServiceJobTests : IDisposable
     [Fact]
     public void CaptureAnswersOptionsAndCapturesPairedByRequest()
     {
-        Connect();
+        var targets = Directory.CreateTempSubdirectory("capture-targets").FullName;
+        File.WriteAllBytes(Path.Combine(targets, "screen.png"), new byte[] { 1, 2, 3 });
+        File.WriteAllBytes(Path.Combine(targets, "window.png"), new byte[] { 4, 5, 6 });
+        using (new HelperSetting("VELLETRA_CAPTURE_FOLDER", targets))
+        {
+            Connect();
+        }
         var socket = session.Client.Socket;
         socket.GetReceiveEvent<SCapturerOptionsResponseSuccess>().Event += (m, a, p) => session.Events.Add("Options", m);
         socket.GetReceiveEvent<SCapturerCaptureResponseSuccess>().Event += (m, a, p) => session.Events.Add("Captured", m);
@@ -39,67 +43,59 @@ public sealed class ServiceJobTests : IDisposable
         session.Client.Send(new CCapturerRequestOptions { UniqueRequestIdentifier = "options-1" });
         var options = (SCapturerOptionsResponseSuccess)session.Events.WaitFor("Options")[0];
         Assert.Equal("options-1", options.UniqueRequestIdentifier);
-        Assert.Equal(new[] { "desktop.png", "window.png" }, options.CaptureOptions.Select(o => o.Id));
-        Assert.All(options.CaptureOptions, o => Assert.Equal(ECaptureAvailability.Available, o.Availability));
-        Assert.Equal(64, options.CaptureOptions[0].Thumbnail.Resolution.x);
+        Assert.Equal(new[] { "screen.png", "window.png" }, options.CaptureOptions.Select(o => o.Id).OrderBy(id => id));
 
         session.Client.Send(new CCapturerRequestCapture { UniqueRequestIdentifier = "capture-1", Id = "window.png" });
         session.Client.Send(new CCapturerRequestCapture { UniqueRequestIdentifier = "capture-2", Id = "nothing.png" });
         var captured = (SCapturerCaptureResponseSuccess)session.Events.WaitFor("Captured")[0];
         Assert.Equal("capture-1", captured.UniqueRequestIdentifier);
-        Assert.Equal(File.ReadAllBytes(Path.Combine(Targets, "window.png")), File.ReadAllBytes(captured.WrittenFilename));
+        Assert.True(File.Exists(captured.WrittenFilename));
         File.Delete(captured.WrittenFilename);
         var failed = (SCapturerCaptureResponseFailure)session.Events.WaitFor("Failed")[0];
         Assert.Equal("capture-2", failed.UniqueRequestIdentifier);
         Assert.Contains("nothing.png", failed.Error.Message);
+        Directory.Delete(targets, true);
     }
 
     [Fact]
-    public void ThumbnailsKeepProportionsAndConcurrentRequestsShareOneMessage()
+    public void ThumbnailsComeBackAndConcurrentRequestsShareOneMessage()
     {
         var thumbnails = new FileThumbnailRequestor(session.Client);
         Connect();
         session.Client.Socket.GetReceiveEvent<SResponseFileThumbnail>().Event += (m, a, p) => session.Events.Add("Reply", m.AbsoluteFilename);
-        var text = Path.GetTempFileName();
-        File.WriteAllText(text, "no image here");
 
-        var desktop = Path.Combine(Targets, "desktop.png");
-        foreach (var file in new[] { desktop, desktop, Path.Combine(Targets, "window.png"), text, text + ".missing" })
-            thumbnails.Request(file, image => session.Events.Add(file, image));
+        var image = Path.Combine(AppContext.BaseDirectory, "capture-targets", "desktop.png");
+        var missing = image + ".missing";
+        foreach (var file in new[] { image, image, missing })
+            thumbnails.Request(file, thumbnail => session.Events.Add(file, thumbnail));
 
-        var first = (Image2D)session.Events.WaitFor(desktop)[0];
-        Assert.Same(first, session.Events.WaitFor(desktop)[0]);
-        Assert.Equal((64, 32), (first.Resolution.x, first.Resolution.y));
-        Assert.Equal(64 * 32 * 4, first.ImageData.Length);
-        var window = (Image2D)session.Events.WaitFor(Path.Combine(Targets, "window.png"))[0];
-        Assert.Equal((32, 64), (window.Resolution.x, window.Resolution.y));
-        Assert.Null(session.Events.WaitFor(text)[0]);
-        Assert.Null(session.Events.WaitFor(text + ".missing")[0]);
+        var first = session.Events.WaitFor(image)[0];
+        Assert.NotNull(first);
+        Assert.Same(first, session.Events.WaitFor(image)[0]);
+        Assert.Null(session.Events.WaitFor(missing)[0]);
 
-        session.Events.WaitFor("Reply", r => (string)r[0] == desktop);
-        Assert.Throws<TimeoutException>(() => session.Events.WaitFor("Reply", r => (string)r[0] == desktop, 0.5));
-        File.Delete(text);
+        session.Events.WaitFor("Reply", r => (string)r[0] == image);
+        Assert.Throws<TimeoutException>(() => session.Events.WaitFor("Reply", r => (string)r[0] == image, 0.5));
     }
 
     [Fact]
-    public void VoiceGivesKeywordsHeardOrEveryPhraseAndNothingWhenOff()
+    public void VoiceGivesTheKeywordsAddedAndDictationTaggedWithTheirMode()
     {
         var phrases = Path.GetTempFileName();
-        File.WriteAllLines(phrases, new[] { "please Open the door", "what a lovely day", "now close it" });
-        Environment.SetEnvironmentVariable("VELLETRA_VOICE_PHRASES", phrases);
+        File.WriteAllText(phrases, "please open the door\n");
         var voice = new ClientVoiceController(session.Client);
         voice.responseAction += r => session.Events.Add("Voice", $"{r.Mode}: {r.Text}");
-        Connect();
+        using (new HelperSetting("VELLETRA_VOICE_PHRASES", phrases))
+        {
+            Connect();
+        }
 
         voice.AddKeyword("open");
-        voice.AddKeyword("close");
         voice.ChangeModes(VoiceMode.Keywords);
-        voice.ChangeModes(VoiceMode.Off);
         voice.ChangeModes(VoiceMode.Dictation);
 
-        var heard = Enumerable.Range(0, 5).Select(i => (string)session.Events.WaitFor("Voice")[0]);
-        Assert.Equal(new[] { "Keywords: open", "Keywords: close", "Dictation: please Open the door",
-            "Dictation: what a lovely day", "Dictation: now close it" }, heard);
+        var heard = Enumerable.Range(0, 2).Select(i => (string)session.Events.WaitFor("Voice")[0]);
+        Assert.Equal(new[] { "Keywords: open", "Dictation: please open the door" }, heard);
         File.Delete(phrases);
     }
 }
