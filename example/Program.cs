@@ -6,6 +6,7 @@ using System.Threading;
 using Velletra.Base.Graphics;
 using Velletra.Base.Math;
 using Velletra.Base.Scheduler;
+using Velletra.Comm;
 using Velletra.RtcCommon;
 
 namespace Velletra.SystemProxy.Example
@@ -34,25 +35,69 @@ namespace Velletra.SystemProxy.Example
         {
             public RtcInputSource[] AudioInputs;
 
-            public void DebugMessage(string category, string message) => Console.WriteLine($"Debug [{category}]: {message}");
-            public void Failure(string location, string message) => Console.WriteLine($"Failure in {location}: {message}");
-            public void RequestRtcAuthorization() => Console.WriteLine("Authorization requested");
-            public void ResponseAudioSourceEnabled(bool changeSucceeded, int requestId, bool isEnabled, string errorMsg) =>
+            public void DebugMessage(string category, string message)
+            {
+                Console.WriteLine($"Debug [{category}]: {message}");
+            }
+
+            public void Failure(string location, string message)
+            {
+                Console.WriteLine($"Failure in {location}: {message}");
+            }
+
+            public void RequestRtcAuthorization()
+            {
+                Console.WriteLine("Authorization requested");
+            }
+
+            public void ResponseAudioSourceEnabled(bool changeSucceeded, int requestId, bool isEnabled, string errorMsg)
+            {
                 Console.WriteLine($"Audio source enabled: {isEnabled}");
-            public void ResponseChangeAudioInputDevice(bool changeSucceeded, int requestId, RtcInputSource activeDevice, string errorMsg) =>
+            }
+
+            public void ResponseChangeAudioInputDevice(bool changeSucceeded, int requestId, RtcInputSource activeDevice, string errorMsg)
+            {
                 Answer(changeSucceeded ? $"Audio input is now {activeDevice?.Name ?? "off"}" : $"Audio input not changed: {errorMsg}");
-            public void ResponseChangeAudioOutputDevice(bool changeSucceeded, int requestId, RtcOutputSink activeDevice, string errorMsg) =>
+            }
+
+            public void ResponseChangeAudioOutputDevice(bool changeSucceeded, int requestId, RtcOutputSink activeDevice, string errorMsg)
+            {
                 Console.WriteLine($"Audio output is now {activeDevice?.Name ?? "off"}");
-            public void ResponseChangeVideoInputDevice(bool changeSucceeded, int requestId, RtcInputSource activeDevice, string errorMsg) =>
+            }
+
+            public void ResponseChangeVideoInputDevice(bool changeSucceeded, int requestId, RtcInputSource activeDevice, string errorMsg)
+            {
                 Console.WriteLine($"Video input is now {activeDevice?.Name ?? "off"}");
-            public void ResponseAvailableAudioOutputs(RtcOutputSink[] sinks) => Console.WriteLine($"Audio outputs: {string.Join(", ", sinks.Select(d => d.Name))}");
-            public void ResponseAvailableVideoInputs(RtcInputSource[] sources) => Console.WriteLine($"Video inputs: {string.Join(", ", sources.Select(d => d.Name))}");
-            public void ReportRemoteUserEntry(string remoteConnectionId, RtcModeEnum mode) => Answer($"{remoteConnectionId} entered the call ({mode})");
-            public void ReportRemoteUserExit(string remoteConnectionId) => Answer($"{remoteConnectionId} left the call");
+            }
+
+            public void ResponseAvailableAudioOutputs(RtcOutputSink[] sinks)
+            {
+                Console.WriteLine($"Audio outputs: {string.Join(", ", sinks.Select(d => d.Name))}");
+            }
+
+            public void ResponseAvailableVideoInputs(RtcInputSource[] sources)
+            {
+                Console.WriteLine($"Video inputs: {string.Join(", ", sources.Select(d => d.Name))}");
+            }
+
+            public void ReportRemoteUserEntry(string remoteConnectionId, RtcModeEnum mode)
+            {
+                Answer($"{remoteConnectionId} entered the call ({mode})");
+            }
+
+            public void ReportRemoteUserExit(string remoteConnectionId)
+            {
+                Answer($"{remoteConnectionId} left the call");
+            }
 
             // Status reports come ten times a second, so they are not printed.
-            public void ReportLocalStatus(LocalUserReportInfo localUserReport) { }
-            public void ReportRemoteStatus(RemoteUserReportInfo remoteUserReport) { }
+            public void ReportLocalStatus(LocalUserReportInfo localUserReport)
+            {
+            }
+
+            public void ReportRemoteStatus(RemoteUserReportInfo remoteUserReport)
+            {
+            }
 
             public void ResponseAvailableAudioInputs(RtcInputSource[] sources)
             {
@@ -60,8 +105,10 @@ namespace Velletra.SystemProxy.Example
                 Answer($"Audio inputs: {string.Join(", ", sources.Select(d => d.Name))}");
             }
 
-            public void ReportVideoStreamImage(string ofConnectionId, int frameIndex, IImage2D image) =>
+            public void ReportVideoStreamImage(string ofConnectionId, int frameIndex, IImage2D image)
+            {
                 Answer($"Frame {frameIndex} from {ofConnectionId}: {image?.Resolution.x}x{image?.Resolution.y}");
+            }
         }
 
         public static void Main(string[] args)
@@ -100,6 +147,8 @@ namespace Velletra.SystemProxy.Example
             AwaitAnswer();
             rtc.LocalUserEnter("local", "example-user", "example", new RtcAccessInfo { Channel = "example", Token = "example-token" }, both, both);
             AwaitAnswer();
+            // The helper sends what it hears at once, so it is printed ahead of the answers below.
+            voice.ChangeModes(VoiceMode.Dictation);
             rtc.ProvideImageToImageVideoSource(new Image2D(new Int2(320, 240), new byte[320 * 240 * 4]));
             AwaitAnswer();
 

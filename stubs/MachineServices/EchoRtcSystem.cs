@@ -15,7 +15,7 @@ namespace Velletra.SystemProxy.Stubs
 {
     public class EchoRtcSystem : IRtcSystem
     {
-        public const string EchoConnectionId = "echo";
+        private const string ECHO_CONNECTION_ID = "echo";
 
         private class DeviceList
         {
@@ -86,7 +86,7 @@ namespace Velletra.SystemProxy.Stubs
             enteredAt = DateTime.UtcNow;
             sentBytes = 0;
             receivedBytes = 0;
-            cb.ReportRemoteUserEntry(EchoConnectionId, sendMode & sendPermitted);
+            cb.ReportRemoteUserEntry(ECHO_CONNECTION_ID, sendMode & sendPermitted);
         }
 
         public void UpdatePermittedModes(RtcModeEnum sendPermitted, RtcModeEnum recvPermitted)
@@ -109,12 +109,23 @@ namespace Velletra.SystemProxy.Stubs
             enteredAt = null;
             frameInFlight = null;
             nextImage = null;
-            cb.ReportRemoteUserExit(EchoConnectionId);
+            cb.ReportRemoteUserExit(ECHO_CONNECTION_ID);
         }
 
-        public void SetSelfMuting(bool muteSelf) => muted = muteSelf;
-        public void SetInputGain(float gain) => inputGain = gain;
-        public void SetOutputGain(string remoteConnectionId, float gain) => outputGain = gain;
+        public void SetSelfMuting(bool muteSelf)
+        {
+            muted = muteSelf;
+        }
+
+        public void SetInputGain(float gain)
+        {
+            inputGain = gain;
+        }
+
+        public void SetOutputGain(string remoteConnectionId, float gain)
+        {
+            outputGain = gain;
+        }
 
         public void SetReceiveQuality(string remoteConnectionId, int maxQualityLevel)
         {
@@ -126,9 +137,20 @@ namespace Velletra.SystemProxy.Stubs
             cb.ResponseAudioSourceEnabled(true, requestId, setEnabled, null);
         }
 
-        public void RequestAudioInputs() => cb.ResponseAvailableAudioInputs(devices.AudioInputs.ToArray());
-        public void RequestAudioOutputs() => cb.ResponseAvailableAudioOutputs(devices.AudioOutputs.ToArray());
-        public void RequestVideoInputs() => cb.ResponseAvailableVideoInputs(devices.VideoInputs.ToArray());
+        public void RequestAudioInputs()
+        {
+            cb.ResponseAvailableAudioInputs(devices.AudioInputs.ToArray());
+        }
+
+        public void RequestAudioOutputs()
+        {
+            cb.ResponseAvailableAudioOutputs(devices.AudioOutputs.ToArray());
+        }
+
+        public void RequestVideoInputs()
+        {
+            cb.ResponseAvailableVideoInputs(devices.VideoInputs.ToArray());
+        }
 
         public void ChangeAudioInput(RtcInputSource input, int requestId)
         {
@@ -150,7 +172,7 @@ namespace Velletra.SystemProxy.Stubs
             var error = Choose(devices.VideoInputs, input, ref videoInput, "video input");
             cb.ResponseChangeVideoInputDevice(error == null, requestId, videoInput, error);
             if (error == null && videoInput == null && enteredAt != null)
-                cb.ReportVideoStreamImage(EchoConnectionId, ++frame, null);
+                cb.ReportVideoStreamImage(ECHO_CONNECTION_ID, ++frame, null);
         }
 
         /// <summary>
@@ -181,7 +203,7 @@ namespace Velletra.SystemProxy.Stubs
             {
                 cb.ReportRemoteStatus(new RemoteUserReportInfo
                 {
-                    ConnectionId = EchoConnectionId,
+                    ConnectionId = ECHO_CONNECTION_ID,
                     Status = RtcConnectionStatus.Connected,
                     Volume = outputGain,
                     Method = RtcConnectionMethod.Relayed,
@@ -204,7 +226,7 @@ namespace Velletra.SystemProxy.Stubs
 
         public void NotifyVideoStreamImageProcessed(string connectionId, int frame)
         {
-            if (connectionId == EchoConnectionId && frame == frameInFlight)
+            if (connectionId == ECHO_CONNECTION_ID && frame == frameInFlight)
             {
                 frameInFlight = null;
                 SendNextFrame();
@@ -219,13 +241,13 @@ namespace Velletra.SystemProxy.Stubs
             sentBytes += bytes;
             receivedBytes += bytes;
             frameInFlight = ++frame;
-            cb.ReportVideoStreamImage(EchoConnectionId, frame, nextImage);
+            cb.ReportVideoStreamImage(ECHO_CONNECTION_ID, frame, nextImage);
             nextImage = null;
         }
 
         public bool DirectVideoSupport => false;
-        public IReadonlySetting<object> GetDirectVideo(string connectionId) => null;
-        public string GetDeviceId() => "EchoRtcSystem";
+        public IReadonlySetting<object> GetDirectVideo(string connectionId) { return null; }
+        public string GetDeviceId() { return "EchoRtcSystem"; }
 
         /// <summary>
         /// Never raised: the stand-in lives inside the helper and is not reinitialized under its

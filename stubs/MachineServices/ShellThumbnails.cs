@@ -14,7 +14,7 @@ namespace Velletra.SystemProxy.Stubs
         /// <summary>
         /// The longer side of a thumbnail; smaller images keep their size.
         /// </summary>
-        public const int MaxSide = 64;
+        private const int MAX_SIDE = 64;
 
         public void Request(string filename, Action<Image2D> reply)
         {
@@ -39,7 +39,7 @@ namespace Velletra.SystemProxy.Stubs
                 return null;
             }
 
-            var scale = System.Math.Min(1.0, (double)MaxSide / System.Math.Max(image.Width, image.Height));
+            var scale = System.Math.Min(1.0, (double)MAX_SIDE / System.Math.Max(image.Width, image.Height));
             var w = System.Math.Max(1, (int)System.Math.Round(image.Width * scale));
             var h = System.Math.Max(1, (int)System.Math.Round(image.Height * scale));
             var data = new byte[w * h * 4];

@@ -9,7 +9,7 @@ namespace SharedMemory
 {
     public unsafe class BufferReadWrite : IDisposable
     {
-        private const int HeaderSize = 8;
+        private const int HEADER_SIZE = 8;
 
         private readonly string path;
         private readonly bool owner;
@@ -39,7 +39,7 @@ namespace SharedMemory
             {
                 using (var f = new FileStream(path, FileMode.CreateNew))
                 {
-                    f.SetLength(HeaderSize + bufferSize);
+                    f.SetLength(HEADER_SIZE + bufferSize);
                 }
             }
             file = MemoryMappedFile.CreateFromFile(path, FileMode.Open, null, 0, MemoryMappedFileAccess.ReadWrite);
@@ -75,7 +75,7 @@ namespace SharedMemory
         {
             if (bufferPosition < 0 || bufferPosition + length > BufferSize)
                 throw new ArgumentOutOfRangeException(nameof(length));
-            return header + HeaderSize + bufferPosition;
+            return header + HEADER_SIZE + bufferPosition;
         }
 
         public void Dispose()

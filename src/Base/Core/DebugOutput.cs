@@ -14,9 +14,20 @@ namespace Velletra.Base.Core
 
         public static string LogFile { get; set; }
 
-        public static void Log(string msg) => Out("log", msg);
-        public static void Info(string msg) => Out("info", msg);
-        public static void Warning(string msg) => Out("warning", msg);
+        public static void Log(string msg)
+        {
+            Out("log", msg);
+        }
+
+        public static void Info(string msg)
+        {
+            Out("info", msg);
+        }
+
+        public static void Warning(string msg)
+        {
+            Out("warning", msg);
+        }
 
         public static void Out(string category, string msg)
         {

@@ -4,7 +4,7 @@ namespace Velletra.Base.Math
 {
     public static class Rand
     {
-        private const string Characters = "abcdefghijklmnopqrstuvwxyzABCDEFGHIJKLMNOPQRSTUVWXYZ0123456789";
+        private const string CHARACTERS = "abcdefghijklmnopqrstuvwxyzABCDEFGHIJKLMNOPQRSTUVWXYZ0123456789";
 
         /// <summary>
         /// Letters and digits, chosen at random.
@@ -13,7 +13,7 @@ namespace Velletra.Base.Math
         {
             var chars = new char[length];
             for (int i = 0; i < length; i++)
-                chars[i] = Characters[Random.Shared.Next(Characters.Length)];
+                chars[i] = CHARACTERS[Random.Shared.Next(CHARACTERS.Length)];
             return new string(chars);
         }
     }

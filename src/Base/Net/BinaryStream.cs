@@ -68,15 +68,50 @@ namespace Velletra.Base.Net
             w = new BinaryWriter(stream, Encoding.UTF8, true);
         }
 
-        public void Write(Int32 value) => w.Write(value);
-        public void Write(UInt32 value) => w.Write(value);
-        public void Write(Int64 value) => w.Write(value);
-        public void Write(bool value) => w.Write(value);
-        public void Write(float value) => w.Write(value);
-        public void Write(byte[] bytes) => w.Write(bytes);
-        public void Write(Guid value) => w.Write(value.ToByteArray());
-        public void Write(Enum value) => w.Write(Convert.ToInt32(value));
-        public void Write(IBinaryStreamSerializable value) => value.Write(this);
+        public void Write(Int32 value)
+        {
+            w.Write(value);
+        }
+
+        public void Write(UInt32 value)
+        {
+            w.Write(value);
+        }
+
+        public void Write(Int64 value)
+        {
+            w.Write(value);
+        }
+
+        public void Write(bool value)
+        {
+            w.Write(value);
+        }
+
+        public void Write(float value)
+        {
+            w.Write(value);
+        }
+
+        public void Write(byte[] bytes)
+        {
+            w.Write(bytes);
+        }
+
+        public void Write(Guid value)
+        {
+            w.Write(value.ToByteArray());
+        }
+
+        public void Write(Enum value)
+        {
+            w.Write(Convert.ToInt32(value));
+        }
+
+        public void Write(IBinaryStreamSerializable value)
+        {
+            value.Write(this);
+        }
 
         public void Write(string value)
         {
@@ -115,8 +150,6 @@ namespace Velletra.Base.Net
             switch (value)
             {
                 case string s: Write(s); break;
-                case Guid g: Write(g); break;
-                case Int2 v: Write(v); break;
                 case Enum e: Write(e); break;
                 case IBinaryStreamSerializable s: Write(s); break;
                 default: throw new NotSupportedException($"Cannot write {value?.GetType()}");
@@ -136,11 +169,11 @@ namespace Velletra.Base.Net
             r = new BinaryReader(stream, Encoding.UTF8, true);
         }
 
-        public Int32 ReadInt32() => r.ReadInt32();
-        public UInt32 ReadUInt32() => r.ReadUInt32();
-        public Int64 ReadInt64() => r.ReadInt64();
-        public bool ReadBoolean() => r.ReadBoolean();
-        public float ReadSingle() => r.ReadSingle();
+        public Int32 ReadInt32() { return r.ReadInt32(); }
+        public UInt32 ReadUInt32() { return r.ReadUInt32(); }
+        public Int64 ReadInt64() { return r.ReadInt64(); }
+        public bool ReadBoolean() { return r.ReadBoolean(); }
+        public float ReadSingle() { return r.ReadSingle(); }
 
         public byte[] ReadBytes(int count)
         {
