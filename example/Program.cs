@@ -115,7 +115,7 @@ namespace Velletra.SystemProxy.Example
         {
             var scheduler = new ThreadScheduler();
             var client = new SystemProxyClient(Path.Combine(AppContext.BaseDirectory, "SystemProxyHelper"), scheduler);
-            client.SetLogPath(Path.Combine(Path.GetTempPath(), "systemproxy-helper.log"));
+            client.SetLogPath(Path.Combine(Path.GetTempPath(), $"systemproxy-helper-{Environment.UserName}.log"));
 
             var callback = new PrintingCallback();
             var rtc = new RtcSystemViaProxy(client);
