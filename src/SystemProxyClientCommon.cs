@@ -240,6 +240,29 @@ namespace Velletra.SystemProxy
         {
             socket = s;
             socket.GetReceiveEvent<SResponseFileThumbnail>().Event += Recv_SResponseFileThumbnail;
+            socket.SocketConnectionKilled += SocketConnectionKilled;
+        }
+
+        /// <summary>
+        /// The replies still awaited are lost with the connection, so each of those files is asked
+        /// for again; the proxy queues the requests for the restarted helper. A pool thread does
+        /// it, since a send that fails under the proxy's lock raises this event, and Request takes
+        /// that lock while holding this one.
+        /// </summary>
+        private void SocketConnectionKilled(NetGlobSocket ded)
+        {
+            System.Threading.ThreadPool.QueueUserWorkItem(_ =>
+            {
+                lock (this)
+                {
+                    foreach (var filename in requestMap.Keys)
+                    {
+                        var r = new CRequestFileThumbnail();
+                        r.AbsoluteFilename = filename;
+                        proxy?.Send(r);
+                    }
+                }
+            });
         }
 
         /// <summary>

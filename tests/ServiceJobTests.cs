@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using Velletra.Comm;
@@ -76,6 +77,25 @@ public sealed class ServiceJobTests : IDisposable
 
         session.Events.WaitFor("Reply", r => (string)r[0] == image);
         Assert.Throws<TimeoutException>(() => session.Events.WaitFor("Reply", r => (string)r[0] == image, 0.5));
+    }
+
+    [Fact]
+    public void ThumbnailAwaitedWhenTheHelperDiesIsAnsweredByTheRestartedHelper()
+    {
+        var thumbnails = new FileThumbnailRequestor(session.Client);
+        Connect();
+        var image = Path.Combine(AppContext.BaseDirectory, "capture-targets", "desktop.png");
+        var helper = Assert.Single(HelperSession.HelperProcesses(session.HelperPort));
+
+        // A stopped helper takes the request in but never answers it.
+        Process.Start("kill", $"-STOP {helper.Id}").WaitForExit();
+        thumbnails.Request(image, thumbnail => session.Events.Add("Thumbnail", thumbnail));
+        helper.Kill();
+        Assert.True((bool)session.Events.WaitFor("SocketConnected")[0]);
+        thumbnails.Request(image, thumbnail => session.Events.Add("Thumbnail", thumbnail));
+
+        Assert.NotNull(session.Events.WaitFor("Thumbnail")[0]);
+        Assert.NotNull(session.Events.WaitFor("Thumbnail")[0]);
     }
 
     [Fact]
