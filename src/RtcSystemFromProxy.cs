@@ -76,10 +76,13 @@ namespace Velletra.SystemProxy
 	        rtcSystem?.Shutdown();
 	        rtcSystem = null;
 	        
-	        // Removing the task alone is not enough when a tick is already executing, because that
-	        // tick would insert a new task; the null on the next line is what DoPollStatus checks.
-	        scheduler.RemoveTask(pollingSchedulerHandle);
-	        pollingSchedulerHandle = null;
+	        // Under the lock, a tick that is already executing either ends first, and the task it
+	        // inserted is removed here, or sees the null that DoPollStatus checks.
+	        lock (this)
+	        {
+		        scheduler.RemoveTask(pollingSchedulerHandle);
+		        pollingSchedulerHandle = null;
+	        }
         }
         
         /// <summary>
@@ -89,12 +92,15 @@ namespace Velletra.SystemProxy
         /// </summary>
         private void DoPollStatus()
         {
-	        if (pollingSchedulerHandle == null)
-		        return;
+	        lock (this)
+	        {
+		        if (pollingSchedulerHandle == null)
+			        return;
 	        
-	        rtcSystem?.RequestPollStatus();
-	        pollingSchedulerHandle = scheduler.InsertTask(reportFrequency,
-		        () => DoPollStatus(), nameof(DoPollStatus));
+		        rtcSystem?.RequestPollStatus();
+		        pollingSchedulerHandle = scheduler.InsertTask(reportFrequency,
+			        () => DoPollStatus(), nameof(DoPollStatus));
+	        }
         }
 
         private void Recv_CInitializeRtc(CInitializeRtc e, IPAddress sourceaddress, int sourceport)
