@@ -53,6 +53,7 @@ namespace Velletra.SystemProxy
             if (process.HasExited)
             {
                 // Indicates drastic failure.
+                process.Dispose();
                 process = null;
                 OnProxyFailedEvent();
                 return;
@@ -81,6 +82,7 @@ namespace Velletra.SystemProxy
 
             if (process.HasExited)
             {
+                process.Dispose();
                 process = null;
                 ShutdownSocket();
                 DecideToReconnectOrNot();
@@ -121,6 +123,7 @@ namespace Velletra.SystemProxy
             {
                 DebugOutput.Warning($"Failed to shut down communications process: {e}");
             }
+            process?.Dispose();
             process = null;
         }
     }
