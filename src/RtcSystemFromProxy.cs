@@ -43,7 +43,7 @@ namespace Velletra.SystemProxy
             this.socket.GetReceiveEvent<CUpdatePermittedModes>().Event += Recv_UpdatePermittedModes;
             this.socket.GetReceiveEvent<CLocalUserExit>().Event += Recv_LocalUserExit;
 
-            this.socket.GetReceiveEvent<CChangeRemoteVolume>().Event += Recv_CChangeState;
+            this.socket.GetReceiveEvent<CChangeRemoteVolume>().Event += Recv_CChangeRemoteVolume;
             this.socket.GetReceiveEvent<CChangeRemoteVideoQuality>().Event += Recv_CChangeRemoteVideoQuality;
 
             this.socket.GetReceiveEvent<CRequestAudioSources>().Event += Recv_CRequestAudioSources;
@@ -159,16 +159,13 @@ namespace Velletra.SystemProxy
 	        }, nameof(Recv_LocalUserExit));
         }
 
-        /// <summary>
-        /// Despite its name, this handler only forwards a per-connection output volume.
-        /// </summary>
-        private void Recv_CChangeState(CChangeRemoteVolume e,
+        private void Recv_CChangeRemoteVolume(CChangeRemoteVolume e,
 			IPAddress sourceaddress, int sourceport)
         {
 	        scheduler.InsertTaskImmediate(() =>
 	        {
 		        rtcSystem?.SetOutputGain(e.ConnectionId, e.Volume);
-	        }, nameof(Recv_CChangeState));
+	        }, nameof(Recv_CChangeRemoteVolume));
         }
 
         private void Recv_CChangeRemoteVideoQuality(CChangeRemoteVideoQuality e,

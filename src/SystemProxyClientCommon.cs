@@ -83,21 +83,21 @@ namespace Velletra.SystemProxy
         private void SocketAvail(NetGlobSocketTCP s, bool isReconnection)
         {
             socket = s;
-            socket.GetReceiveEvent<SVoiceResult>().Event += Recv_SDictationResult;
+            socket.GetReceiveEvent<SVoiceResult>().Event += Recv_SVoiceResult;
         }
 
         public void Shutdown()
         {
             if (socket != null)
             {
-                socket.GetReceiveEvent<SVoiceResult>().Event -= Recv_SDictationResult;
+                socket.GetReceiveEvent<SVoiceResult>().Event -= Recv_SVoiceResult;
             }
 
             this.socket = null;
             this.proxy = null;
         }
 
-        private void Recv_SDictationResult(SVoiceResult eventdata, IPAddress sourceaddress, int sourceport)
+        private void Recv_SVoiceResult(SVoiceResult eventdata, IPAddress sourceaddress, int sourceport)
         {
             responseAction?.Invoke(eventdata.voiceResult);
         }
