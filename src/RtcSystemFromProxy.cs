@@ -17,7 +17,7 @@ namespace Velletra.SystemProxy
         /// <summary>
         /// Delay in seconds between status polls, giving ten polls a second.
         /// </summary>
-        private static double reportFrequency = 0.1;
+        private static double reportInterval = 0.1;
         
         private readonly IScheduler scheduler;
         private readonly NetGlobSocketTCP socket;
@@ -65,7 +65,7 @@ namespace Velletra.SystemProxy
             rtcCallback = new RtcSystemCallbackViaProxy(socket, scheduler);
             // Polling starts at construction, before any engine exists; until CInitializeRtc
             // arrives each tick finds the engine null and only reschedules.
-            pollingSchedulerHandle = scheduler.InsertTask(reportFrequency,
+            pollingSchedulerHandle = scheduler.InsertTask(reportInterval,
 	            () => DoPollStatus(), ".ctor");
         }
 
@@ -98,7 +98,7 @@ namespace Velletra.SystemProxy
 			        return;
 	        
 		        rtcSystem?.RequestPollStatus();
-		        pollingSchedulerHandle = scheduler.InsertTask(reportFrequency,
+		        pollingSchedulerHandle = scheduler.InsertTask(reportInterval,
 			        () => DoPollStatus(), nameof(DoPollStatus));
 	        }
         }
