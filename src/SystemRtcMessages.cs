@@ -492,7 +492,7 @@ namespace Velletra.SystemProxy
     {
         public int w;
         public int h;
-        public long timstamp;
+        public long timestamp;
         public Guid BufferId;
         public byte[] image;
         public string targetConnection;
@@ -502,7 +502,7 @@ namespace Velletra.SystemProxy
             writer.Write(targetConnection ?? "");
             writer.Write(w);
             writer.Write(h);
-            writer.Write(timstamp);
+            writer.Write(timestamp);
             writer.Write(BufferId);
             writer.WriteByteArray(image);
         }
@@ -512,7 +512,7 @@ namespace Velletra.SystemProxy
             targetConnection = reader.ReadString();
             w = reader.ReadInt32();
             h = reader.ReadInt32();
-            timstamp = reader.ReadInt64();
+            timestamp = reader.ReadInt64();
             BufferId = reader.Read<Guid>();
             image = reader.ReadByteArray();
         }

@@ -69,7 +69,7 @@ public class ProtocolTests
             new CRequestVideoOutputsEnablement { SelfOutputEnabled = true, ConnectionIdsToEnable = new List<string> { "a", "b" }, UseIndividualControl = true },
             new CSetRemoteUserVolumeSetting { RemoteConnectionId = "r", SettingAsDb = -6f },
             new CSetRemoteUserMicStatus { UserMuted = true, ConnectionId = "r" },
-            new CNewVideoFrame { w = 2, h = 1, timstamp = 99, BufferId = Guid.NewGuid(), image = new byte[] { 1, 2 }, targetConnection = "r" },
+            new CNewVideoFrame { w = 2, h = 1, timestamp = 99, BufferId = Guid.NewGuid(), image = new byte[] { 1, 2 }, targetConnection = "r" },
             new SDebugResult { debugType = "rtc", debugMsg = "hello" },
             new SFailure { failureLocation = "here", debugMsg = "broke" },
             new SRemoteUserEnter { ConnectionId = "r", RtcMode = RtcModeEnum.SendMask | RtcModeEnum.ReceiveMask },
