@@ -4,7 +4,7 @@ using Velletra.Base.Net;
 namespace Velletra.SystemProxy
 {
     /// <summary>
-    /// PORTED: Many messages use this pattern, where the erorr message field is specified as empty when there's no failure. 
+    /// Many messages use this pattern, where the error message field is specified as empty when there's no failure. 
     /// </summary>
     public class SReturnDeviceChangeCompleteCommon : IBinaryStreamSerializable
     {
