@@ -298,7 +298,7 @@ namespace Velletra.SystemProxy
                     }
                     else if (image is Image2DUnmanaged imgu)
                     {
-                        shared.sb.Write(imgu.ImageDataPtr, w * h * 4, 0);
+                        shared.sb.Write(imgu.ImageDataPtr, size, 0);
                     }
                 }
 
